@@ -28,7 +28,7 @@ namespace multiple_downloard
             q[@serialNum].Enqueue(msg);
 
             //实例化日志对象
-            BD_GetLog.DownloadLog log_Download = new BD_GetLog.DownloadLog();
+            DownloadLog log_Download = new DownloadLog();
 
             //开始下载
             while (true)

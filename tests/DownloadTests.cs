@@ -1,0 +1,72 @@
+namespace multiple_downloard.Tests
+{
+    using System.IO;
+    using System.Linq;
+    using Xunit;
+
+    [Collection("window")]
+    public class DownloadTests
+    {
+        [Fact]
+        public void Two_ports_at_once_flash_two_chips_each()
+        {
+            using (Bench bench = new Bench())
+            {
+                Form1 form = bench.Show();
+                byte[] image = bench.LoadFirmware();
+                int pass = Form1.pass_count;
+                string a = bench.Chips("a", 2), b = bench.Chips("b", 2);
+
+                bench.Open(0, a);
+                bench.Open(3, b);
+                Assert.True(Bench.Wait(() => File.Exists(Path.Combine(bench.dir, "a", "chip2.bin")) && File.Exists(Path.Combine(bench.dir, "b", "chip2.bin"))));
+
+                foreach (string name in new[] { "a", "b" })
+                    for (int chip = 1; chip <= 2; chip++)
+                        Assert.True(image.SequenceEqual(bench.Image(name, chip)), name + chip);
+                Assert.Equal(pass + 4, Form1.pass_count);
+                Assert.Equal("下载完成", form.port_status[0].Text);
+                Assert.Equal("下载完成", form.port_status[3].Text);
+            }
+        }
+
+        [Fact]
+        public void Chip_without_sbl_bin_fails_and_is_counted()
+        {
+            using (Bench bench = new Bench())
+            {
+                Form1 form = bench.Show();
+                bench.LoadFirmware();
+                File.Delete(Path.Combine(bench.dir, "sbl.bin"));
+                int fail = Form1.fail_count;
+
+                bench.Open(1, bench.Chips("a", 1));
+                Assert.True(Bench.Wait(() => Form1.fail_count > fail));
+
+                Assert.Equal("下载失败", form.port_status[1].Text);
+                Assert.Contains("sbl.bin", bench.Log);
+                Assert.False(File.Exists(Path.Combine(bench.dir, "a", "chip1.bin")));
+            }
+        }
+
+        [Fact]
+        public void Closing_a_port_ends_its_thread()
+        {
+            using (Bench bench = new Bench())
+            {
+                Form1 form = bench.Show();
+                bench.Open(2, bench.Chips("a", 0));
+                Downloading.MESSIGE msg;
+                msg.type = 0;
+                msg.serialport_id = Form1.serialports[2];
+                msg.bs = Form1.bs[2];
+
+                msg.bs.opserial_close(msg);
+
+                Assert.False(Form1.serialports[2].IsOpen);
+                Assert.Equal("打开", form.port_button[2].Text);
+                Assert.True(Bench.Wait(() => bench.Log.Contains("serial close"), 10));
+            }
+        }
+    }
+}
