@@ -184,7 +184,7 @@ namespace multiple_downloard
         private System.Windows.Forms.Label key_title_label;
         private System.Windows.Forms.TextBox key_textbox;
         private System.Windows.Forms.Button key_button;
-        private System.Windows.Forms.CheckBox ble_addr_checkbox;
+        internal System.Windows.Forms.CheckBox ble_addr_checkbox;
         private System.Windows.Forms.Label bandrate_title_label;
         private System.Windows.Forms.ComboBox bandrate_combox;
         private System.Windows.Forms.Label pass_title_label;
@@ -192,8 +192,8 @@ namespace multiple_downloard
         private System.Windows.Forms.Label fail_title_label;
         private System.Windows.Forms.Label fail_count_label;
         private System.Windows.Forms.Label key_use_title_label;
-        private System.Windows.Forms.Label key_use_count_label;
+        internal System.Windows.Forms.Label key_use_count_label;
         private System.Windows.Forms.Label key_unuse_title_label;
-        private System.Windows.Forms.Label key_unuse_count_label;
+        internal System.Windows.Forms.Label key_unuse_count_label;
     }
 }

@@ -42,7 +42,14 @@ namespace multiple_downloard.Tests
             get
             {
                 string path = Path.Combine(dir, "log", DateTime.Now.ToString("MMdd") + ".log");
-                return File.Exists(path) ? File.ReadAllText(path) : "";
+                try
+                {
+                    return File.ReadAllText(path);
+                }
+                catch (IOException)
+                {
+                    return ""; // not written yet, or being written: the next look reads it
+                }
             }
         }
 

@@ -44,7 +44,7 @@ namespace multiple_downloard.Tests
                 Assert.True(Bench.Wait(() => Form1.fail_count > fail));
 
                 Assert.Equal("下载失败", form.port_status[1].Text);
-                Assert.Contains("sbl.bin", bench.Log);
+                Assert.True(Bench.Wait(() => bench.Log.Contains("sbl.bin"), 10));
                 Assert.False(File.Exists(Path.Combine(bench.dir, "a", "chip1.bin")));
             }
         }
