@@ -180,7 +180,7 @@ namespace multiple_downloard
         private System.Windows.Forms.Label firmware_title_label;
         private System.Windows.Forms.TextBox firmware_textbox;
         private System.Windows.Forms.Button firmware_button;
-        private System.Windows.Forms.Label firmware_size_label;
+        internal System.Windows.Forms.Label firmware_size_label;
         private System.Windows.Forms.Label key_title_label;
         private System.Windows.Forms.TextBox key_textbox;
         private System.Windows.Forms.Button key_button;

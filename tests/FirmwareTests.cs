@@ -19,6 +19,7 @@ namespace multiple_downloard.Tests
                 Assert.Equal(new uint[] { 600, 300, 0 }, Form1.len.Take(3));
                 Assert.Equal(900u, Form1.bin_len);
                 Assert.Equal(image.Skip(0x2010).Take(600).Concat(image.Skip(0x10000).Take(300)), Form1.bin_buff);
+                Assert.Equal("900 字节", form.firmware_size_label.Text);
             }
         }
 
