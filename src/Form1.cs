@@ -177,10 +177,12 @@ namespace multiple_downloard
         /// </summary>
         private void ble_addr_checkbox_CheckedChanged(object sender, EventArgs e)
         {
+            if (!ble_addr_checkbox.Checked)
+                return;
             Operini op = new Operini();
             string FILE = string.Format("FILE_{0:X2}", Convert.ToUInt16(op.ReadIni("ADDRESS", "FILE_COUNT", ini_path)));
             string addr_path = op.ReadIni("ADDRESS", FILE, ini_path);
-            if (ble_addr_checkbox.Checked && !File.Exists(addr_path))
+            if (!File.Exists(addr_path))
                 new Opcsv(addr_path).csv_init_list();
         }
 

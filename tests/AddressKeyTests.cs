@@ -41,7 +41,7 @@ namespace multiple_downloard.Tests
                 form.ble_addr_checkbox.Checked = true;
 
                 bench.Open(0, bench.Chips("a", 2));
-                Assert.True(Bench.Wait(() => File.Exists(Path.Combine(bench.dir, "a", "chip2.bin"))));
+                Assert.True(bench.Flashed("a", 2));
 
                 for (int chip = 1; chip <= 2; chip++)
                 {
@@ -68,7 +68,7 @@ namespace multiple_downloard.Tests
                 form.ble_addr_checkbox.Checked = true;
 
                 bench.Open(0, bench.Chips("a", 1));
-                Assert.True(Bench.Wait(() => File.Exists(Path.Combine(bench.dir, "a", "chip1.bin"))));
+                Assert.True(bench.Flashed("a", 1));
 
                 Assert.Equal(new byte[] { 0x0F, 0x0E, 0x0D, 0x0C, 0x0B, 0x0A }, bench.Image("a", 1).Skip(0x30).Take(6));
                 Assert.Equal("2", new Operini().ReadIni("ADDRESS", "FILE_COUNT", bench.Ini));
@@ -102,7 +102,7 @@ namespace multiple_downloard.Tests
                 byte[] keys = KeyFile(bench, 3);
 
                 bench.Open(0, bench.Chips("a", 2));
-                Assert.True(Bench.Wait(() => File.Exists(Path.Combine(bench.dir, "a", "chip2.bin"))));
+                Assert.True(bench.Flashed("a", 2));
 
                 for (int chip = 1; chip <= 2; chip++)
                 {
@@ -125,7 +125,7 @@ namespace multiple_downloard.Tests
                 byte[] keys = KeyFile(bench, 2);
 
                 bench.Open(0, bench.Chips("a", 1));
-                Assert.True(Bench.Wait(() => File.Exists(Path.Combine(bench.dir, "a", "chip1.bin"))));
+                Assert.True(bench.Flashed("a", 1));
 
                 byte[] expected = Enumerable.Repeat((byte)0xFF, 262).ToArray();
                 Array.Clear(expected, 0, 32);

@@ -74,6 +74,14 @@ namespace multiple_downloard.Tests
             return port;
         }
 
+        /// <summary>
+        /// Waits until the stand-in name has saved the image of its chip number chip.
+        /// </summary>
+        public bool Flashed(string name, int chip)
+        {
+            return Wait(() => File.Exists(Path.Combine(dir, name, "chip" + chip + ".bin")));
+        }
+
         public byte[] Image(string name, int chip)
         {
             return File.ReadAllBytes(Path.Combine(dir, name, "chip" + chip + ".bin"));

@@ -19,7 +19,7 @@ namespace multiple_downloard.Tests
 
                 bench.Open(0, a);
                 bench.Open(3, b);
-                Assert.True(Bench.Wait(() => File.Exists(Path.Combine(bench.dir, "a", "chip2.bin")) && File.Exists(Path.Combine(bench.dir, "b", "chip2.bin"))));
+                Assert.True(bench.Flashed("a", 2) && bench.Flashed("b", 2));
 
                 foreach (string name in new[] { "a", "b" })
                     for (int chip = 1; chip <= 2; chip++)
