@@ -76,6 +76,8 @@ namespace multiple_downloard
         public string addr;
         public string ini_path;
         public byte[] addr_buffer = new byte[6];
+        // Set by read_key_file once it has advanced the used count in the key file.
+        bool key_taken;
 
         public BinSender(string bootloader_file_p, string firmware_file_p)
         {
@@ -427,6 +429,7 @@ namespace multiple_downloard
             byte[] key_crc = new byte[4];
             byte[] device_check = new byte[4];
 
+            key_taken = false;
             if (read_key_file(msg, ref key_crc))
             {
                 Iskey_num(msg);
@@ -434,7 +437,8 @@ namespace multiple_downloard
             else
             {
                 log.WriteLog(msg.serialport_id.PortName + " Write Tmall Key Fail");
-                download_key_fail();
+                // Only a key that read_key_file took is given back.
+                if (key_taken) download_key_fail();
                 msg.type = (int)msg_type.error;
                 return msg;
             }
@@ -472,7 +476,7 @@ namespace multiple_downloard
             msg.bs.fail_count_label.Text = Form1.fail_count.ToString();
             msg.bs.progressbar.Value = 0;
             msg.bs.downloard_status.Text = "下载失败";
-            msg.bs.downloard_status.ForeColor = Color.Red;
+            msg.bs.downloard_status.ForeColor = Color.White;
             msg.bs.downloard_status.BackColor = Color.Red;
             msg.type = (int)msg_type.auto_bandrate_check_start;
 
@@ -542,9 +546,6 @@ namespace multiple_downloard
                 crc[3] = (byte)((crc_val >> 24) & 0xff);
                 
                 msg.serialport_id.Write(crc, 0, 4);
-                // The address moves on as soon as the chunk is written, before the ack is checked,
-                // so the next call writes right after this chunk.
-                start_addr += (uint)data_length;
                 // The ack is 9 bytes long. Bytes 4 to 7 must echo the CRC sent above, low byte
                 // first. A timed-out read gives zeros, which fails the compare.
                 ack_value = serial_read(msg.serialport_id, 0, 9);
@@ -559,7 +560,9 @@ namespace multiple_downloard
                     log.WriteLog(msg.serialport_id.PortName + " Recv flash CRC value fail");
                     return ret;
                 }
-                
+                // The address moves on only once the chip has the chunk, so a retry writes the same
+                // place again and the next call writes right after this chunk.
+                start_addr += (uint)data_length;
 
             }
             catch
@@ -639,7 +642,7 @@ namespace multiple_downloard
             int val = bytes[3] & 0xff;
             val |= ((bytes[2] << 8) & 0xff00);
             val |= ((bytes[1] << 16) & 0xff0000);
-            val |= ((bytes[0] << 24) & 0xff0000);
+            val |= (bytes[0] << 24);
             return val;
         }
 
@@ -694,7 +697,8 @@ namespace multiple_downloard
                     int count_num = bytes2Int(key_count);
 
                     // The used count is advanced by one even if the flash write fails. On failure,
-                    // send_Tmallkey_data calls download_key_fail, which takes it back down by one.
+                    // send_Tmallkey_data sees key_taken and calls download_key_fail, which takes it
+                    // back down by one.
                     int num = count_num + 1;
                     // A key remains only while the total is greater than the used count. Equal
                     // counts mean the keys have run out.
@@ -735,6 +739,7 @@ namespace multiple_downloard
                         // is left unchanged.
                         keyfs.Seek(14, SeekOrigin.Begin);
                         keyfs.Write(int2ByteArray(num),0, 4);
+                        key_taken = true;
 
 
                         key = "";
@@ -764,8 +769,8 @@ namespace multiple_downloard
 
     /// <summary>
     /// Returns true when no key file path is set or the file does not exist, so downloads without
-    /// keys are not blocked. It also refreshes the used and remaining labels. Exceptions are
-    /// swallowed and keep the value already in ret.
+    /// keys are not blocked. It also refreshes the used and remaining labels. An exception, such
+    /// as a key file that cannot be opened, gives false.
     /// </summary>
     private bool Iskey_num(Downloading.MESSIGE msg)
         {
@@ -818,7 +823,9 @@ namespace multiple_downloard
                     }
                 }
                 catch
-                { }
+                {
+                    ret = false;
+                }
 
 
 
@@ -1030,7 +1037,7 @@ namespace multiple_downloard
             int elapsed;
             do
             {
-                elapsed = System.DateTime.Now.Subtract(current).Milliseconds;
+                elapsed = (int)System.DateTime.Now.Subtract(current).TotalMilliseconds;
                 Application.DoEvents();
             } while (elapsed < delay_ms);
             return true;

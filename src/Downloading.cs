@@ -129,8 +129,8 @@ namespace multiple_downloard
                 catch (Exception ex)
                 {
                     log_Download.WriteLog("Download FSM ERR：" + ex);
-                    // The exception is logged and rethrown, ending this port's thread.
-                    throw;
+                    // The exception is logged and ends this port's thread alone; the other ports go on.
+                    return;
                 }
             }
         }

@@ -91,6 +91,8 @@ namespace multiple_downloard
         /// <param name="dt">DataTable名</param>  
         private void write_data_to_csv(string pathfile, DataTable dt)
         {
+            FileStream fs = null;
+            StreamWriter sw = null;
             try
             {
                 FileInfo fi = new FileInfo(pathfile);
@@ -99,10 +101,10 @@ namespace multiple_downloard
                     fi.Directory.Create();
                 }
                 // FileMode.Create overwrites any existing file of the same name.
-                FileStream fs = new FileStream(pathfile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                fs = new FileStream(pathfile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                 // Written as UTF-8 with a byte order mark, while get_new_addr and set_addr_status
                 // read back with Encoding.Unicode.
-                StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.UTF8);
+                sw = new StreamWriter(fs, System.Text.Encoding.UTF8);
                 string data = "";
                 //写出列名称 
                 for (int i = 0; i < dt.Columns.Count; i++)
@@ -137,7 +139,11 @@ namespace multiple_downloard
             }
             catch (Exception ex)
             {
-
+                // The file is let go and the failure goes on to the caller. Closing the writer
+                // closes the stream under it too.
+                if (sw != null) sw.Close();
+                else if (fs != null) fs.Close();
+                throw;
             }
         }
 
@@ -162,10 +168,10 @@ namespace multiple_downloard
         /// </summary>
         string get_order_addr()
         {
-            // The name changes only by the minute, so two files made in the same minute replace
-            // each other.
+            // The name goes down to the millisecond, so a file made soon after another does not
+            // replace it.
             string filename = System.DateTime.Now.Year.ToString() + "_" + System.DateTime.Now.Month.ToString() + "_" + System.DateTime.Now.Day.ToString() + "_" + System.DateTime.Now.Hour.ToString()
-                              + "_" + System.DateTime.Now.Minute.ToString() + "_ADDRESS.csv";
+                              + "_" + System.DateTime.Now.Minute.ToString() + "_" + System.DateTime.Now.Second.ToString() + "_" + System.DateTime.Now.Millisecond.ToString() + "_ADDRESS.csv";
             string filedir = System.IO.Directory.GetCurrentDirectory() + "\\program" + "\\";
             string pathfile = "";
             string baseAddrStr;
@@ -282,7 +288,7 @@ namespace multiple_downloard
         string get_random_addr()
         {
             string filename = System.DateTime.Now.Year.ToString() + "_" + System.DateTime.Now.Month.ToString() + "_" + System.DateTime.Now.Day.ToString() + "_" + System.DateTime.Now.Hour.ToString()
-                              + "_" + System.DateTime.Now.Minute.ToString() + "_ADDRESS.csv";
+                              + "_" + System.DateTime.Now.Minute.ToString() + "_" + System.DateTime.Now.Second.ToString() + "_" + System.DateTime.Now.Millisecond.ToString() + "_ADDRESS.csv";
             string filedir = System.IO.Directory.GetCurrentDirectory() + "\\program" + "\\";
             string pathfile = "";
             string baseAddrStr;
@@ -515,8 +521,7 @@ namespace multiple_downloard
                         // with FileMode.Create.
                         sr.Close();
                         fs.Close();
-                        // A write failure is swallowed inside write_data_to_csv, so true is still
-                        // returned.
+                        // A write failure comes out of write_data_to_csv and gives false.
                         write_data_to_csv(pathfile, dt);
                     }
                     catch (Exception ex)

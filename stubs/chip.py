@@ -3,9 +3,10 @@
 chip's download protocol (sync, erase, RAM load, run, CRC-checked flash writes) for COUNT chips one
 after another. Each chip has a 512 KiB flash image from 0x18000000, erased to 0xFF. Once a chip has
 had flash writes, the next sync means the next chip is in: the finished image is saved as
-chipN.bin in DIR. After the last chip no sync is answered.
+chipN.bin in DIR. After the last chip no sync is answered. With BAD, the data of flash write
+number BAD arrives with its first byte changed, as line noise would leave it, so its CRC fails.
 
-usage: chip.py PORT COUNT DIR
+usage: chip.py PORT COUNT DIR [BAD]
 """
 import os
 import sys
@@ -18,6 +19,7 @@ FLASH_SIZE = 0x80000
 
 def main():
     port, count, folder = sys.argv[1], int(sys.argv[2]), sys.argv[3]
+    bad = int(sys.argv[4]) if len(sys.argv) > 4 else 0
     master, slave = os.openpty()
     tty.setraw(slave)
     if os.path.lexists(port):
@@ -33,7 +35,7 @@ def main():
     def reply(code, body=b""):
         os.write(master, bytes([0xA5, 0xA5, code, 0x00]) + body + b"\xe5")
 
-    chip, written = 1, False
+    chip, written, writes = 1, False, 0
     flash = bytearray(b"\xff" * FLASH_SIZE)
     while True:
         b = read(1)[0]
@@ -61,6 +63,9 @@ def main():
                 if cmd == 0x02:
                     reply(0x82)
                     continue
+                writes += 1
+                if writes == bad:
+                    data = bytes([data[0] ^ 0xFF]) + data[1:]
                 crc = zlib.crc32(data)
                 if crc == int.from_bytes(read(4), "little"):
                     flash[addr - FLASH_BASE:addr - FLASH_BASE + len(data)] = data

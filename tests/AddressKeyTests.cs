@@ -77,6 +77,42 @@ namespace multiple_downloard.Tests
         }
 
         [Fact]
+        public void Address_list_that_cannot_be_written_fails_the_chip()
+        {
+            using (Bench bench = new Bench())
+            {
+                Form1 form = bench.Show();
+                bench.LoadFirmware();
+                form.ble_addr_checkbox.Checked = true;
+                int fail = Form1.fail_count;
+                Operini op = new Operini();
+                string path = op.ReadIni("ADDRESS", "FILE_01", bench.Ini);
+                using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    bench.Open(0, bench.Chips("a", 1));
+                    Assert.True(Bench.Wait(() => Form1.fail_count > fail));
+                }
+
+                Assert.True(bench.Flashed("a", 1));
+                Assert.All(bench.Image("a", 1).Skip(0x20).Take(6), b => Assert.Equal(0xFF, b));
+            }
+        }
+
+        [Fact]
+        public void Lists_made_in_the_same_minute_are_kept_apart()
+        {
+            using (Bench bench = new Bench())
+            {
+                string first = new Opcsv("").csv_init_list()[0];
+                string second = new Opcsv("").csv_init_list()[0];
+
+                Assert.NotEqual(first, second);
+                Assert.Equal("c00000000001,NEW", File.ReadAllLines(first)[1]);
+                Assert.Equal("c00000000641,NEW", File.ReadAllLines(second)[1]);
+            }
+        }
+
+        [Fact]
         public void Random_list_is_made_when_the_box_is_checked()
         {
             using (Bench bench = new Bench("ADDRESS RANDOM 1"))

@@ -61,14 +61,15 @@ namespace multiple_downloard.Tests
         }
 
         /// <summary>
-        /// Starts a stand-in serving count chips; their images go to folder name.
+        /// Starts a stand-in serving count chips; their images go to folder name. With bad, flash
+        /// write number bad reaches the stand-in garbled.
         /// </summary>
-        public string Chips(string name, int count)
+        public string Chips(string name, int count, int bad = 0)
         {
             string port = Path.Combine(dir, name + ".tty");
             Directory.CreateDirectory(Path.Combine(dir, name));
             chips.Add(Process.Start(new ProcessStartInfo("python3",
-                string.Format("\"{0}\" \"{1}\" {2} \"{3}\"", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "chip.py"), port, count, Path.Combine(dir, name)))
+                string.Format("\"{0}\" \"{1}\" {2} \"{3}\" {4}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "chip.py"), port, count, Path.Combine(dir, name), bad))
                 { UseShellExecute = false }));
             Assert(Wait(() => File.Exists(port), 10), "chip stand-in did not start");
             return port;
@@ -162,7 +163,8 @@ namespace multiple_downloard.Tests
         }
 
         /// <summary>
-        /// Closes the open ports through their buttons and waits for their threads to end.
+        /// Closes the open ports through their buttons and waits for their threads to end, at
+        /// serial_close or at a fault.
         /// </summary>
         public void Dispose()
         {
@@ -173,7 +175,7 @@ namespace multiple_downloard.Tests
                     foreach (Button b in form.port_button)
                         if (b.Text == "关闭")
                             b.PerformClick();
-                    Wait(() => Log.Split('\n').Count(l => l.Contains("serial close")) >= opened, 10);
+                    Wait(() => Log.Split('\n').Count(l => l.Contains("serial close") || l.Contains("Download FSM ERR")) >= opened, 10);
                     form.Hide();
                 }
             }

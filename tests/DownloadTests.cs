@@ -50,6 +50,40 @@ namespace multiple_downloard.Tests
         }
 
         [Fact]
+        public void Chunk_with_a_bad_crc_is_sent_again_to_its_own_address()
+        {
+            using (Bench bench = new Bench())
+            {
+                bench.Show();
+                byte[] image = bench.LoadFirmware();
+
+                bench.Open(0, bench.Chips("a", 1, 2));
+                Assert.True(bench.Flashed("a", 1));
+
+                Assert.True(image.SequenceEqual(bench.Image("a", 1)));
+            }
+        }
+
+        [Fact]
+        public void Fault_on_one_port_ends_that_port_alone()
+        {
+            using (Bench bench = new Bench())
+            {
+                bench.Show();
+                byte[] image = bench.LoadFirmware();
+                using (new FileStream(Path.Combine(bench.dir, "sbl.bin"), FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    bench.Open(0, bench.Chips("a", 1));
+                    Assert.True(Bench.Wait(() => bench.Log.Contains("Download FSM ERR"), 10));
+                }
+
+                bench.Open(1, bench.Chips("b", 1));
+                Assert.True(bench.Flashed("b", 1));
+                Assert.True(image.SequenceEqual(bench.Image("b", 1)));
+            }
+        }
+
+        [Fact]
         public void Closing_a_port_ends_its_thread()
         {
             using (Bench bench = new Bench())
