@@ -43,8 +43,10 @@ def main():
             continue
         if b == 0x55:
             if written:
-                with open(os.path.join(folder, "chip%d.bin" % chip), "wb") as f:
+                path = os.path.join(folder, "chip%d.bin" % chip)
+                with open(path + ".tmp", "wb") as f:
                     f.write(flash)
+                os.replace(path + ".tmp", path)  # whole, once it is there
                 chip, written = chip + 1, False
                 flash = bytearray(b"\xff" * FLASH_SIZE)
                 if chip > count:

@@ -44,11 +44,13 @@ namespace multiple_downloard.Tests
                 string path = Path.Combine(dir, "log", DateTime.Now.ToString("MMdd") + ".log");
                 try
                 {
-                    return File.ReadAllText(path);
+                    // Under WriteLog's own lock, so that the program's writes are not refused meanwhile.
+                    lock (DownloadLog.log_locker)
+                        return File.ReadAllText(path);
                 }
                 catch (IOException)
                 {
-                    return ""; // not written yet, or being written: the next look reads it
+                    return ""; // not written yet: the next look reads it
                 }
             }
         }

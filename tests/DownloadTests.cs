@@ -43,7 +43,8 @@ namespace multiple_downloard.Tests
                 bench.Open(1, bench.Chips("a", 1));
                 Assert.True(Bench.Wait(() => Form1.fail_count > fail));
 
-                Assert.Equal("下载失败", form.port_status[1].Text);
+                // The port goes straight on to the next try, which shows 准备下载 again.
+                Assert.True(Bench.Wait(() => form.port_status[1].Text == "下载失败", 10));
                 Assert.True(Bench.Wait(() => bench.Log.Contains("sbl.bin"), 10));
                 Assert.False(File.Exists(Path.Combine(bench.dir, "a", "chip1.bin")));
             }
