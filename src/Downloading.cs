@@ -13,19 +13,18 @@ namespace multiple_downloard
         /// </summary>
         public static void loading_thread(object obj)
         {
-            int @serialNum = (int)obj;
+            int serialNum = (int)obj;
 
             //比特机Port下载添加消息，准备自动选波特
             MESSIGE msg;
-            msg.type = 0;
-            msg.serialport_id = Form1.serialports[@serialNum];
-            msg.bs = Form1.bs[@serialNum];
+            msg.type = (int)msg_type.auto_bandrate_check_start;
+            msg.serialport_id = Form1.serialports[serialNum];
+            msg.bs = Form1.bs[serialNum];
             // The queue is replaced here, so anything left from an earlier run on this port is
             // dropped; it must exist before the loop reads it.
-            q[@serialNum] = new Queue();
-            // The seeded message has type 0, which is auto_bandrate_check_start, so every run
-            // begins with the speed check.
-            q[@serialNum].Enqueue(msg);
+            q[serialNum] = new Queue();
+            // The seeded message makes every run begin with the speed check.
+            q[serialNum].Enqueue(msg);
 
             //实例化日志对象
             DownloadLog log_Download = new DownloadLog();
@@ -37,79 +36,65 @@ namespace multiple_downloard
                 {
                     // With an empty queue the loop spins without waiting; it only stops on
                     // serial_close or an exception.
-                    if (q[@serialNum].Count > 0)
+                    if (q[serialNum].Count > 0)
                     {
-                        msg = (MESSIGE)q[@serialNum].Dequeue();
+                        msg = (MESSIGE)q[serialNum].Dequeue();
                         switch (msg.type)
                         {
                             case (int)msg_type.auto_bandrate_check_start:
-                                Downloading.MESSIGE msg1 = msg.bs.auto_bandrate_check(msg);
-                                q[@serialNum].Enqueue(msg1);
+                                q[serialNum].Enqueue(msg.bs.auto_bandrate_check(msg));
                                 break;
 
                             case (int)msg_type.read_auto_bandrate_check_end:
-                                Downloading.MESSIGE msg2 = msg.bs.auto_bandrate_check_end(msg);
-                                q[@serialNum].Enqueue(msg2);
+                                q[serialNum].Enqueue(msg.bs.auto_bandrate_check_end(msg));
                                 break;
 
                             case (int)msg_type.send_erase_chip_cmd:
-                                Downloading.MESSIGE msg3 = msg.bs.erase_chip_start(msg);
-                                q[@serialNum].Enqueue(msg3);
+                                q[serialNum].Enqueue(msg.bs.erase_chip_start(msg));
                                 break;
 
                             case (int)msg_type.read_erase_chip_end:
-                                Downloading.MESSIGE msg4 = msg.bs.erase_chip_end(msg);
-                                q[@serialNum].Enqueue(msg4);
+                                q[serialNum].Enqueue(msg.bs.erase_chip_end(msg));
                                 break;
 
                             case (int)msg_type.send_bootloader_data_start:
-                                Downloading.MESSIGE msg5 = msg.bs.send_sbl_data(msg);
-                                q[@serialNum].Enqueue(msg5);
+                                q[serialNum].Enqueue(msg.bs.send_sbl_data(msg));
                                 break;
 
                             case (int)msg_type.read_send_bootloader_data_end:
-                                Downloading.MESSIGE msg6 = msg.bs.send_sbl_data_ack(msg);
-                                q[@serialNum].Enqueue(msg6);
+                                q[serialNum].Enqueue(msg.bs.send_sbl_data_ack(msg));
                                 break;
 
                             case (int)msg_type.send_firmware_start:
-                                Downloading.MESSIGE msg7 = msg.bs.send_firmware_start(msg);
-                                q[@serialNum].Enqueue(msg7);
+                                q[serialNum].Enqueue(msg.bs.send_firmware_start(msg));
                                 break;
 
                             case (int)msg_type.send_firmware_end:
-                                Downloading.MESSIGE msg8 = msg.bs.send_firmware_end(msg);
-                                q[@serialNum].Enqueue(msg8);
+                                q[serialNum].Enqueue(msg.bs.send_firmware_end(msg));
                                 break;
 
                             case (int)msg_type.send_ble_addr_start:
-                                Downloading.MESSIGE msg9 = msg.bs.send_device_addr_start(msg);
-                                q[@serialNum].Enqueue(msg9);
+                                q[serialNum].Enqueue(msg.bs.send_device_addr_start(msg));
                                 break;
 
                             case (int)msg_type.send_ble_addr_end:
-                                Downloading.MESSIGE msg10 = msg.bs.send_device_addr_end(msg);
-                                q[@serialNum].Enqueue(msg10);
+                                q[serialNum].Enqueue(msg.bs.send_device_addr_end(msg));
                                 break;
 
                             case (int)msg_type.send_key_start:
-                                Downloading.MESSIGE msg11 = msg.bs.send_Tmallkey_data(msg);
-                                q[@serialNum].Enqueue(msg11);
+                                q[serialNum].Enqueue(msg.bs.send_Tmallkey_data(msg));
                                 break;
 
                             case (int)msg_type.send_key_end:
-                                Downloading.MESSIGE msg12 = msg.bs.send_Tmallkey_end(msg);
-                                q[@serialNum].Enqueue(msg12);
+                                q[serialNum].Enqueue(msg.bs.send_Tmallkey_end(msg));
                                 break;
 
                             case (int)msg_type.send_finsh_download:
-                                Downloading.MESSIGE msg13 = msg.bs.send_finish_download(msg);
-                                q[@serialNum].Enqueue(msg13);
+                                q[serialNum].Enqueue(msg.bs.send_finish_download(msg));
                                 break;
 
                             case (int)msg_type.error:
-                                Downloading.MESSIGE msg14 = msg.bs.download_error(msg);
-                                q[@serialNum].Enqueue(msg14);
+                                q[serialNum].Enqueue(msg.bs.download_error(msg));
                                 break;
 
                             // The only normal exit from the thread; the handler that wants to stop
