@@ -657,7 +657,7 @@ namespace multiple_downloard
         }
 
         /// <summary>
-        /// Key file layout: a 10-byte header that must match tmp_buff2, then at offset 10 the
+        /// Key file layout: a 10-byte header that must match key_file_head, then at offset 10 the
         /// 4-byte big-endian total key count, then at offset 14 the 4-byte big-endian used count.
         /// Fixed 26-byte records follow from offset 18.
         /// </summary>
@@ -669,7 +669,7 @@ namespace multiple_downloard
             byte[] key_sucess_num = new byte[4];
             byte[] key_count = new byte[4];
             byte[] HEAD_DATA = new byte[12];
-            byte[] tmp_buff2 = new byte[] { 76,105,110,107,101,100,115,101,109,105 };
+            byte[] key_file_head = new byte[] { 76,105,110,107,101,100,115,101,109,105 };
             byte[] rbuf = new byte[10];
 
             uint[] pid_buf = new uint[1];
@@ -689,7 +689,7 @@ namespace multiple_downloard
                 UInt32 flash_addr;
                 FileStream keyfs = new FileStream(msg.bs.keyfile_path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
                 keyfs.Read(rbuf, 0, rbuf.Length);
-                if (byte_compare(tmp_buff2, rbuf, 10))
+                if (byte_compare(key_file_head, rbuf, 10))
                 {
                     keyfs.Read(key_sucess_num, 0, key_sucess_num.Length);
                     keyfs.Read(key_count, 0, key_count.Length);
@@ -715,9 +715,9 @@ namespace multiple_downloard
                             flash_addr = 0x18052000;
                             // Record layout: bytes 0 to 3 are the pid, big-endian; bytes 4 to 9 go
                             // to mac_buf; bytes 10 to 25 go to key_buf.
-                            pid_buf[0] = (uint)(tmp[0 + 3] | (uint)tmp[2 + 0] << 8 | (uint)tmp[1 + 0] << 16 | (uint)tmp[0 + 0] << 24);
+                            pid_buf[0] = tmp[3] | (uint)tmp[2] << 8 | (uint)tmp[1] << 16 | (uint)tmp[0] << 24;
                             Array.Copy(tmp, 4, mac_buf, 0, mac_buf.Length);
-                            Array.Copy(tmp, 0 + 10, key_buf, 0, key_buf.Length);
+                            Array.Copy(tmp, 10, key_buf, 0, key_buf.Length);
                             IntPtr r = genie_triple_write(pid_buf, mac_buf, key_buf);
                             // The 262-byte image is built like this: the first 32 bytes come from
                             // the native result, bytes 32 to 255 are filled with 0xff, and bytes
@@ -777,7 +777,7 @@ namespace multiple_downloard
             bool ret = true;
             byte[] key_sucess_num = new byte[4];
             byte[] key_count = new byte[4];
-            byte[] tmp_buff2 = new byte[] { 76, 105, 110, 107, 101, 100, 115, 101, 109, 105 };
+            byte[] key_file_head = new byte[] { 76, 105, 110, 107, 101, 100, 115, 101, 109, 105 };
             byte[] rbuf = new byte[10];
             int success_num;
             int count_num;
@@ -794,7 +794,7 @@ namespace multiple_downloard
                         FileStream keyfs = new FileStream(keyfile_path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
                         keyfs.Read(rbuf, 0, 10);
 
-                        if (byte_compare(tmp_buff2, rbuf, 10))
+                        if (byte_compare(key_file_head, rbuf, 10))
                         {
                             keyfs.Read(key_sucess_num, 0, 4);
                             keyfs.Read(key_count, 0, 4);
