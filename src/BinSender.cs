@@ -46,7 +46,7 @@ namespace multiple_downloard
         public static extern IntPtr genie_triple_write(UInt32[] pid, byte[] mac, byte[] key);
 
         private DownloadLog log = new DownloadLog();
-        public string[] xlsx_path_file = new string[2];
+        public string[] csv_path_file = new string[2];
 
         public ProgressBar     progressbar;
         public Label       downloard_status;
@@ -907,9 +907,9 @@ namespace multiple_downloard
                         // csv_init_list.
                         if (addr == "OVER")
                         {
-                            xlsx_path_file = opcsv.csv_init_list();
+                            csv_path_file = opcsv.csv_init_list();
 
-                            msg.bs.addr_path = xlsx_path_file[0];
+                            msg.bs.addr_path = csv_path_file[0];
                             opcsv = new Opcsv(addr_path);
                             msg.bs.addr = opcsv.get_new_addr(addr_path);
                         }
