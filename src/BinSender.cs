@@ -427,7 +427,6 @@ namespace multiple_downloard
         public Downloading.MESSIGE send_Tmallkey_data(Downloading.MESSIGE msg)
         {
             byte[] key_crc = new byte[4];
-            byte[] device_check = new byte[4];
 
             key_taken = false;
             if (read_key_file(msg, ref key_crc))
@@ -524,8 +523,6 @@ namespace multiple_downloard
             byte[] bootloader_flash_cmd = new byte[12];
             byte[] ack_value = new byte[32];
             byte[] flash_crc_ack = new byte[4];
-            byte[] flash_ack = { 0xa5, 0xa5, 0x90, 0x00, 0xe5 };
-            byte[] sram_ack = { 0xa5, 0xa5, 0x82, 0x00, 0xe5 };
 
             CRC32 crc32 = new CRC32(null);
 
@@ -668,7 +665,6 @@ namespace multiple_downloard
             byte[] tmp = new byte[value_num];
             byte[] key_sucess_num = new byte[4];
             byte[] key_count = new byte[4];
-            byte[] HEAD_DATA = new byte[12];
             byte[] key_file_head = new byte[] { 76,105,110,107,101,100,115,101,109,105 };
             byte[] rbuf = new byte[10];
 
