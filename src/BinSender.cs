@@ -1135,16 +1135,14 @@ namespace multiple_downloard
         public UInt32 crc32_calc(UInt32 crc, byte[] databuff, UInt32 len)
         {
             UInt32 crc_tmp = crc;
-            byte[] get_buff = new byte[(int)len];
             UInt32 loop = 0;
 
-            get_buff = databuff;
             crc32_init(CRC32_POLY_VAL);//计算出乘法表
             for (loop = 0; loop < len; loop++)
             {
                 // The CRC is processed low byte first. The caller supplies the start value, and
                 // the result is XORed with 0xffffffff.
-                crc_tmp = (UInt32)(crc_tmp >> 8) ^ l_crc32_table[get_buff[loop] ^ ((crc_tmp) & 0xff)];
+                crc_tmp = (crc_tmp >> 8) ^ l_crc32_table[databuff[loop] ^ (crc_tmp & 0xff)];
             }
             return crc_tmp ^ CRC32_XOR_VAL;
         }
