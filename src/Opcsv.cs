@@ -78,7 +78,7 @@ namespace multiple_downloard
                 }
                 return dt;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return dt;
             }
@@ -137,7 +137,7 @@ namespace multiple_downloard
                 sw.Close();
                 fs.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // The file is let go and the failure goes on to the caller. Closing the writer
                 // closes the stream under it too.
@@ -473,7 +473,7 @@ namespace multiple_downloard
                         fs.Close();
                         return "OVER";
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         return "ERROR";
                     }
@@ -524,7 +524,7 @@ namespace multiple_downloard
                         // A write failure comes out of write_data_to_csv and gives false.
                         write_data_to_csv(pathfile, dt);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         return false;
                     }
