@@ -860,7 +860,6 @@ namespace multiple_downloard
         private bool get_addr_form_file(Downloading.MESSIGE msg)
         {
             
-            DownloadLog log = new DownloadLog();
             Operini op = new Operini();
             bool ret = true;
             UInt32 addr_start;

@@ -188,7 +188,6 @@ namespace multiple_downloard
             else
             {
                 System.IO.Directory.CreateDirectory(filedir);
-                System.IO.DirectoryInfo thisFolder = new System.IO.DirectoryInfo(filedir);
                 pathfile = filedir + filename;
             }
             //检查和创建Programto目录
@@ -304,7 +303,6 @@ namespace multiple_downloard
             else
             {
                 System.IO.Directory.CreateDirectory(filedir);
-                System.IO.DirectoryInfo thisFolder = new System.IO.DirectoryInfo(filedir);
                 pathfile = filedir + filename;
             }
             //检查和创建Programto目录
